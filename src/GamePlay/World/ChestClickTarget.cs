@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Assets.Scripts.GamePlay.World
+{
+    public sealed class ChestClickTarget : MonoBehaviour
+    {
+        public string ChestId;
+    }
+}
