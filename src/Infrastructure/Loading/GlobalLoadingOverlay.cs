@@ -68,15 +68,15 @@ namespace Assets.Scripts.Infrastructure.Loading
         }
 
         /// <summary>
-        /// Accepts either 0..100, or 0..1 when is01 is true. For example, 0.42 with is01 is shown
-        /// as 42.
+        /// Accepts either 0..100, or 0..1 when animate is true. For example, 0.42 with animate is
+        /// shown as 42.
         /// </summary>
-        public static void SetProgress(float value, bool is01 = false)
+        public static void SetProgress(float value, bool animate = false)
         {
             if (_instance == null) return;
             // Stored as a pending value whenever the bar does not exist yet. InternalShow
             // reapplies it, so a later Show can overwrite a value set directly on the bar.
-            var p = is01 ? Mathf.Clamp01(value) * 100f : Mathf.Clamp(value, 0f, 100f);
+            var p = animate ? Mathf.Clamp01(value) * 100f : Mathf.Clamp(value, 0f, 100f);
             
             if (_instance._built && _instance._progressBar != null)
                 _instance._progressBar.value = p;

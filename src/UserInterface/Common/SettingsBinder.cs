@@ -128,8 +128,8 @@ namespace Assets.Scripts.UserInterface.Common
                 // Applied once on bind so targetFrameRate matches the stored cap even if the
                 // player never touches the dropdown.
                 SettingsService.ApplyFpsByIndex(cachedFpsDropdown.index);
-                // Dropdown index 0 is the "Unlimited" label, but ApplyFpsByIndex reads the index
-                // straight into FpsCaps, so labels and caps are offset by one.
+                // Dropdown indices are FpsCaps indices: index 0 is "Unlimited", so each label
+                // applies its own cap.
                 cachedFpsDropdown.RegisterValueChangedCallback(_ =>
                 {
                     SettingsService.ApplyFpsByIndex(cachedFpsDropdown.index);

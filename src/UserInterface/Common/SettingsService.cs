@@ -197,23 +197,24 @@ namespace Assets.Scripts.UserInterface.Common
             }
 
             QualitySettings.vSyncCount = 0;
-            var fpsIndex = PlayerPrefs.GetInt(PrefFpsCap, 1);
+            var fpsIndex = PlayerPrefs.GetInt(PrefFpsCap, 2);
             // An out-of-range stored index falls back to 60 fps.
             Application.targetFrameRate = fpsIndex >= 0 && fpsIndex < FpsCaps.Length ? FpsCaps[fpsIndex] : 60;
         }
 
         // === FPS Cap ===
 
-        static readonly int[] FpsCaps = { 30, 60, 120, 144, 165, 240 };
+        // Indexed like the dropdown and the stored pref; -1 is "Unlimited" (no cap).
+        static readonly int[] FpsCaps = { -1, 30, 60, 120, 144, 165, 240 };
 
-        public static int CurrentFpsIndex() => Mathf.Clamp(PlayerPrefs.GetInt(PrefFpsCap, 1), 0, FpsCaps.Length - 1);
+        public static int CurrentFpsIndex() => Mathf.Clamp(PlayerPrefs.GetInt(PrefFpsCap, 2), 0, FpsCaps.Length - 1);
 
         public static IReadOnlyList<string> FpsLabels()
         {
-            var labels = new List<string> { "Unlimited" };
+            var labels = new List<string>();
             foreach (var fps in FpsCaps)
             {
-                labels.Add(fps.ToString());
+                labels.Add(fps < 0 ? "Unlimited" : fps.ToString());
             }
             return labels;
         }
@@ -222,8 +223,8 @@ namespace Assets.Scripts.UserInterface.Common
         {
             if (index < 0 || index >= FpsCaps.Length)
             {
-                // Index 1 maps to 60 in FpsCaps.
-                index = 1; // default: 60 fps
+                // Index 2 maps to 60 in FpsCaps.
+                index = 2; // default: 60 fps
             }
 
             PlayerPrefs.SetInt(PrefFpsCap, index);

@@ -202,7 +202,7 @@ namespace Assets.Scripts.UserInterface.Login
                         if (progressRoutine != null) StopCoroutine(progressRoutine);
                         StartCoroutine(FinishAndGoToLobby());
                     },
-                    onError: errorKey => {
+                    onErrorKey: errorKey => {
                         loginInProgress = false;
                         if (progressRoutine != null) StopCoroutine(progressRoutine);
                         StartCoroutine(FinishWithError(errorKey));
