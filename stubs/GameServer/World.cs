@@ -115,7 +115,8 @@ namespace GameServer
             JsonElement msg;
             try
             {
-                msg = JsonDocument.Parse(text).RootElement;
+                using JsonDocument doc = JsonDocument.Parse(text);
+                msg = doc.RootElement.Clone();
             }
             catch (JsonException)
             {

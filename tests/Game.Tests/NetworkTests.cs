@@ -6,9 +6,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Assets.Scripts.Auth;
 using Assets.Scripts.Configuration;
@@ -29,6 +29,7 @@ namespace Game.Tests
             {
                 return;
             }
+            Assert.False(Answers(), "localhost:5000 is taken by another program; stop it first");
             string root = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs")))
             {
@@ -44,25 +45,29 @@ namespace Game.Tests
                 RedirectStandardError = true
             };
             server = Process.Start(start);
-            server.OutputDataReceived += (s, e) => { };
-            server.ErrorDataReceived += (s, e) => { };
+            // Its log is read and dropped.
             server.BeginOutputReadLine();
             server.BeginErrorReadLine();
 
-            using var http = new HttpClient();
-            for (int i = 0; i < 200 && !server.HasExited; i++)
+            for (int i = 0; i < 300 && !Answers(); i++)
             {
-                try
-                {
-                    http.GetAsync("http://localhost:5000/api/characters").Wait();
-                    return;
-                }
-                catch (AggregateException)
-                {
-                    Task.Delay(100).Wait();
-                }
+                Assert.False(server.HasExited, "the stand-in game server exited");
+                Thread.Sleep(100);
             }
-            throw new InvalidOperationException("the stand-in game server did not start");
+            Assert.True(Answers(), "the stand-in game server did not start");
+        }
+
+        static bool Answers()
+        {
+            try
+            {
+                using var probe = new TcpClient("localhost", 5000);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public void Stop()
@@ -107,7 +112,7 @@ namespace Game.Tests
         void Run(IEnumerator coroutine, Func<bool> done)
         {
             host.StartCoroutine(coroutine);
-            Assert.True(TestEngine.Until(done, 1200));
+            Assert.True(TestEngine.Until(done, 15));
         }
 
         ApiClient.ApiResult<T> Call<T>(Func<Action<ApiClient.ApiResult<T>>, IEnumerator> request)
@@ -119,8 +124,9 @@ namespace Game.Tests
 
         string SignIn()
         {
-            string token = null;
-            Run(AuthService.Login(Email, Password, t => token = t, e => Assert.Fail(e)), () => token != null);
+            string token = null, error = null;
+            Run(AuthService.Login(Email, Password, t => token = t, e => error = e), () => token != null || error != null);
+            Assert.Null(error);
             return token;
         }
 
@@ -132,7 +138,7 @@ namespace Game.Tests
             Assert.Equal(token, TokenStorage.Get());
 
             string error = null;
-            Run(AuthService.Login(Email, "wrong", t => Assert.Fail("signed in"), e => error = e), () => error != null);
+            Run(AuthService.Login(Email, "wrong", t => error = "signed in", e => error = e), () => error != null);
             Assert.Equal("error_invalid_credentials", error);
         }
 
@@ -145,15 +151,15 @@ namespace Game.Tests
             TokenStorage.Save("not-a-token");
             Assert.Equal(401, Call<CharacterService.CharacterData[]>(CharacterService.GetMyCharacters).StatusCode);
             TokenStorage.Clear();
-            var anonymous = Call<CharacterService.CharacterData[]>(CharacterService.GetMyCharacters);
-            Assert.Equal(401, anonymous.StatusCode);
-            Assert.False(anonymous.IsSuccess);
+            Assert.Equal(401, Call<CharacterService.CharacterData[]>(CharacterService.GetMyCharacters).StatusCode);
         }
 
         [Fact]
         public void ApiClient_MapsNotFoundAndUnparsableReplies()
         {
-            Assert.Equal("error_not_found", Call<string>(cb => ApiClient.Get("no-such-route", cb)).ErrorCode);
+            var missing = Call<string>(cb => ApiClient.Get("no-such-route", cb));
+            Assert.Equal("", missing.RawBody);
+            Assert.Equal("error_not_found", missing.ErrorCode);
 
             // The delete answers plain text, which is no character.
             SignIn();
@@ -177,7 +183,8 @@ namespace Game.Tests
             listener.Start();
             try
             {
-                Task<string> head = Task.Run(() =>
+                string head = null;
+                Task.Run(() =>
                 {
                     using TcpClient client = listener.AcceptTcpClient();
                     using NetworkStream stream = client.GetStream();
@@ -187,13 +194,13 @@ namespace Game.Tests
                     {
                         text.Append(Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)));
                     }
+                    head = text.ToString();
                     byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\n[]");
                     stream.Write(reply, 0, reply.Length);
-                    return text.ToString();
                 });
                 Assert.True(Call<CharacterService.CharacterData[]>(CharacterService.GetMyCharacters).IsSuccess);
-                Assert.Contains("Accept-Language: pl\r\n", head.Result);
-                Assert.Contains("Authorization: Bearer abc\r\n", head.Result);
+                Assert.Contains("Accept-Language: pl\r\n", head);
+                Assert.Contains("Authorization: Bearer abc\r\n", head);
             }
             finally
             {

@@ -16,6 +16,7 @@ namespace Game.Tests
         public static void Reset()
         {
             Player.Reset();
+            UnityEngine.Localization.Settings.LocalizationSettings.Reset();
             PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid() + ".json");
         }
 

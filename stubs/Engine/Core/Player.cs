@@ -108,6 +108,7 @@ namespace UnityEngine
             ActiveScene = "";
             QuitRequested = false;
             Application.OpenedUrls.Clear();
+            Screen.Reset();
             Time.Reset();
         }
 

@@ -14,9 +14,9 @@ namespace UnityEngine.AddressableAssets
             string folder = Path.Combine(AppContext.BaseDirectory, "Resources");
             if (Directory.Exists(folder))
             {
-                return new AsyncOperationHandle(null);
+                return new AsyncOperationHandle(null).DoneNextFrame<AsyncOperationHandle>();
             }
-            return new AsyncOperationHandle(new DirectoryNotFoundException("Addressables content folder missing: " + folder));
+            return new AsyncOperationHandle(new DirectoryNotFoundException("Addressables content folder missing: " + folder)).DoneNextFrame<AsyncOperationHandle>();
         }
 
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(string address) where T : Object
@@ -24,18 +24,19 @@ namespace UnityEngine.AddressableAssets
             string path = Resources.FindFile(address);
             if (path == null)
             {
-                return new AsyncOperationHandle<T>(null, new InvalidOperationException("No asset at address '" + address + "'"));
+                return new AsyncOperationHandle<T>(null, new InvalidOperationException("No asset at address '" + address + "'")).DoneNextFrame<AsyncOperationHandle<T>>();
             }
 
             try
             {
                 var asset = (T)Activator.CreateInstance(typeof(T), nonPublic: true);
+                asset.name = Path.GetFileNameWithoutExtension(path);
                 asset.LoadFromFile(path);
-                return new AsyncOperationHandle<T>(asset, null);
+                return new AsyncOperationHandle<T>(asset, null).DoneNextFrame<AsyncOperationHandle<T>>();
             }
             catch (Exception e)
             {
-                return new AsyncOperationHandle<T>(null, e);
+                return new AsyncOperationHandle<T>(null, e).DoneNextFrame<AsyncOperationHandle<T>>();
             }
         }
     }

@@ -1,5 +1,5 @@
-// Stand-in for the engine's resource-manager operation handles: the operations here finish when they are made
-// (they read local files), so a handle is created done, with its status, result or exception.
+// Stand-in for the engine's resource-manager operation handles: the operations here read local files when they are
+// made, so a handle is created with its status, result or exception; a load reports done from the next frame on.
 using System;
 using System.Collections;
 
@@ -25,7 +25,15 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public Exception OperationException { get; }
 
-        public bool IsDone { get; }
+        public bool IsDone { get; private set; }
+
+        /// <summary>Reports done only from the next frame on, as an asynchronous load does.</summary>
+        internal T DoneNextFrame<T>() where T : AsyncOperationHandle
+        {
+            IsDone = false;
+            Player.Post(() => IsDone = true);
+            return (T)this;
+        }
 
         object IEnumerator.Current
         {
