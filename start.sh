@@ -3,9 +3,10 @@
 # and stops the server when the game quits.
 set -e
 cd "$(dirname "$0")"
-dotnet build stubs/GameServer -nologo -v q >/dev/null
-dotnet build example -nologo -v q >/dev/null
 log=$(mktemp -t gameserver.XXXXXX.log)
+for project in stubs/GameServer example; do
+    dotnet build "$project" -nologo -v q >"$log" 2>&1 || { cat "$log"; exit 1; }
+done
 dotnet run --no-build --project stubs/GameServer >"$log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null; wait $server 2>/dev/null' EXIT
