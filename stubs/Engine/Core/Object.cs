@@ -91,12 +91,9 @@ namespace UnityEngine
 
     public enum PrimitiveType
     {
-        Sphere,
-        Capsule,
-        Cylinder,
-        Cube,
-        Plane,
-        Quad
+        Capsule = 1,
+        Cube = 3,
+        Plane = 4
     }
 
     public sealed class GameObject : Object
@@ -174,9 +171,7 @@ namespace UnityEngine
             box.size = type switch
             {
                 PrimitiveType.Capsule => new Vector3(1f, 2f, 1f),
-                PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
                 PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
-                PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
                 _ => Vector3.one
             };
             return go;

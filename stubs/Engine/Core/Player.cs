@@ -59,8 +59,6 @@ namespace UnityEngine
 
         internal static bool BuildingAsset => assetDepth > 0;
 
-        public static int FrameCount { get; private set; }
-
         /// <summary>Registers a scene by name; build makes its objects as the scene file would hold them.</summary>
         public static void RegisterScene(string name, Action build) => scenes[name] = build;
 
@@ -142,7 +140,6 @@ namespace UnityEngine
         {
             EnsureMainThread();
             Time.Advance(deltaTime);
-            FrameCount++;
 
             int count = posted.Count;
             for (int i = 0; i < count && posted.TryDequeue(out var action); i++) Safe(action);
