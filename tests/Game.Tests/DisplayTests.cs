@@ -79,7 +79,6 @@ namespace Game.Tests
             // No saved position: centred on the 1920x1040 work area by the outer size (1600x900 plus the frame).
             SettingsService.ApplyDisplayModeByIndex(2);
             AssertScreen(FullScreenMode.Windowed, 1600, 900);
-            StandInSetWindow(0, 0, 1616, 939, 0);
             TestEngine.Frames(30);
             var rect = Window(out bool maximized);
             Assert.Equal((152, 50, 1616, 939, false), (rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top, maximized));

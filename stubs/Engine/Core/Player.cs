@@ -90,6 +90,7 @@ namespace UnityEngine
                 initializedOnLoad = true;
                 RunInitializeOnLoadMethods();
             }
+            Screen.Restore();
             LoadSceneNow(firstScene);
         }
 

@@ -1,5 +1,9 @@
-// Stand-in for the engine's screen and display settings: one 1920x1080 display at 60 Hz with a fixed list of modes;
-// SetResolution only records the requested size and mode, and vSyncCount is plain state.
+// Stand-in for the engine's screen and display settings: one 1920x1080 display at 60 Hz with a fixed list of modes.
+// SetResolution sizes the active window through user32 (the stand-in of stubs/user32) as the engine does on Windows,
+// and keeps the size and mode in PlayerPrefs for the next start; vSyncCount is plain state.
+using System;
+using System.Runtime.InteropServices;
+
 namespace UnityEngine
 {
     /// <summary>The engine's values, which the game stores in its display mode pref.</summary>
@@ -54,11 +58,60 @@ namespace UnityEngine
             }
         }
 
+        private const string PrefWidth = "standin_screen_width";
+        private const string PrefHeight = "standin_screen_height";
+        private const string PrefMode = "standin_screen_mode";
+
+        private const int GWL_STYLE = -16;
+        private const int GWL_EXSTYLE = -20;
+        private const int SW_MAXIMIZE = 3;
+        private const int SW_RESTORE = 9;
+        private const uint SWP_NOMOVE = 0x0002;
+        private const uint SWP_NOZORDER = 0x0004;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WindowRect
+        {
+            public int Left, Top, Right, Bottom;
+        }
+
+        [DllImport("user32.dll")] private static extern IntPtr GetActiveWindow();
+        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+        [DllImport("user32.dll")] private static extern uint GetWindowLong(IntPtr hWnd, int nIndex);
+        [DllImport("user32.dll")] private static extern bool AdjustWindowRectEx(ref WindowRect lpRect, uint dwStyle, bool bMenu, uint dwExStyle);
+        [DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
+
+        /// <summary>
+        /// Records the size and mode, keeps them for the next start when they change, and sizes the window: windowed
+        /// restores it with a client area of width x height where it stands, a maximized window is maximized, and the
+        /// full-screen modes leave it alone.
+        /// </summary>
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
+            bool changed = (width, height, fullscreenMode) != (Screen.width, Screen.height, fullScreenMode);
             Screen.width = width;
             Screen.height = height;
             fullScreenMode = fullscreenMode;
+            if (changed)
+            {
+                PlayerPrefs.SetInt(PrefWidth, width);
+                PlayerPrefs.SetInt(PrefHeight, height);
+                PlayerPrefs.SetInt(PrefMode, (int)fullscreenMode);
+                PlayerPrefs.Save();
+            }
+
+            var window = GetActiveWindow();
+            if (fullscreenMode == FullScreenMode.MaximizedWindow)
+            {
+                ShowWindow(window, SW_MAXIMIZE);
+            }
+            else if (fullscreenMode == FullScreenMode.Windowed)
+            {
+                var rect = new WindowRect { Right = width, Bottom = height };
+                AdjustWindowRectEx(ref rect, GetWindowLong(window, GWL_STYLE), false, GetWindowLong(window, GWL_EXSTYLE));
+                ShowWindow(window, SW_RESTORE);
+                SetWindowPos(window, IntPtr.Zero, 0, 0, rect.Right - rect.Left, rect.Bottom - rect.Top, SWP_NOMOVE | SWP_NOZORDER);
+            }
         }
 
         /// <summary>The stand-in display runs only at 60 Hz, so the requested rate leaves it as it is.</summary>
@@ -67,10 +120,21 @@ namespace UnityEngine
             SetResolution(width, height, fullscreenMode);
         }
 
+        /// <summary>At the player's start: the size and mode the last run kept, if any (window included).</summary>
+        internal static void Restore()
+        {
+            if (PlayerPrefs.HasKey(PrefMode))
+            {
+                SetResolution(PlayerPrefs.GetInt(PrefWidth), PlayerPrefs.GetInt(PrefHeight), (FullScreenMode)PlayerPrefs.GetInt(PrefMode));
+            }
+        }
+
         /// <summary>Back to the start-up state: a full-screen window over the whole display, one vertical sync.</summary>
         internal static void Reset()
         {
-            SetResolution(DisplayWidth, DisplayHeight, FullScreenMode.FullScreenWindow);
+            width = DisplayWidth;
+            height = DisplayHeight;
+            fullScreenMode = FullScreenMode.FullScreenWindow;
             QualitySettings.vSyncCount = 1;
         }
 

@@ -98,6 +98,11 @@ namespace UnityEngine.UIElements
                     line.Append(" selected ").Append(l.selectedIndex);
                     break;
             }
+            if (e.style.position.value == Position.Absolute)
+            {
+                var at = e.resolvedStyle;
+                line.Append(" at (").Append(Mathf.RoundToInt(at.left)).Append(", ").Append(Mathf.RoundToInt(at.top)).Append(')');
+            }
             if (!e.enabledInHierarchy)
             {
                 line.Append(" (disabled)");
