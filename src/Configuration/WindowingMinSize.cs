@@ -131,8 +131,9 @@ namespace Assets.Scripts.Configuration
 
             instance = this;
             // Kept in a static field so the garbage collector cannot reclaim the delegate while
-            // native code calls through its function pointer.
-            windowProcedureDelegateInstance = new WindowProcedureDelegate(WindowProcedure);
+            // native code calls through its function pointer. It is made once, so a later
+            // instance's Awake keeps the delegate that an installed hook calls through.
+            windowProcedureDelegateInstance ??= new WindowProcedureDelegate(WindowProcedure);
 
             StartCoroutine(EnsureHookCoroutine());
         }
@@ -220,6 +221,8 @@ namespace Assets.Scripts.Configuration
             IntPtr lParam
         )
         {
+            // Read first, since Unhook below clears it before the message is forwarded.
+            var previous = previousWindowProcedure;
             // WM_GETMINMAXINFO is answered here without calling the previous procedure, so only
             // this minimum is applied.
             if (message == MessageGetMinMaxInfo)
@@ -290,7 +293,7 @@ namespace Assets.Scripts.Configuration
 
             // Every message not returned above, including those that triggered a save, is
             // forwarded to the previous procedure.
-            return CallWindowProc(previousWindowProcedure, windowHandle, message, wParam, lParam);
+            return CallWindowProc(previous, windowHandle, message, wParam, lParam);
         }
 
         /// <summary>

@@ -11,6 +11,7 @@ using Assets.Scripts.Auth;
 using Assets.Scripts.Configuration;
 using Assets.Scripts.Core;
 using Assets.Scripts.GamePlay.Network;
+using Assets.Scripts.Infrastructure.Loading;
 using Assets.Scripts.UserInterface.Game;
 using Example;
 using Newtonsoft.Json.Linq;
@@ -162,6 +163,14 @@ namespace Game.Tests
             Ok("click InventoryButton");
             Assert.Equal("1", Shown<Label>("LevelValueLabel").text);
             Assert.Equal("0", Shown<Label>("SilverValueLabel").text);
+
+            // A load's CompleteAndHide that is cut short by HideNow leaves the next load's overlay up.
+            GlobalLoadingOverlay.Show("First");
+            GlobalLoadingOverlay.CompleteAndHide();
+            GlobalLoadingOverlay.HideNow();
+            GlobalLoadingOverlay.Show("Second");
+            TestEngine.Frames(90);
+            Assert.Equal("Second", Shown<Label>("LoadingTitle")?.text);
         }
 
         [Fact]

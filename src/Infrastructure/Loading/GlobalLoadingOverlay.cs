@@ -26,6 +26,7 @@ namespace Assets.Scripts.Infrastructure.Loading
         bool _built;
         bool _visible;
         float _shownAt;
+        Coroutine _hideRoutine;
         const float MinVisibleSeconds = 0.6f;
         
         /// <summary>
@@ -74,8 +75,8 @@ namespace Assets.Scripts.Infrastructure.Loading
         public static void SetProgress(float value, bool animate = false)
         {
             if (_instance == null) return;
-            // Stored as a pending value whenever the bar does not exist yet. InternalShow
-            // reapplies it, so a later Show can overwrite a value set directly on the bar.
+            // Stored as a pending value whenever the bar does not exist yet. PostBuildFlush
+            // applies it once and clears it.
             var p = animate ? Mathf.Clamp01(value) * 100f : Mathf.Clamp(value, 0f, 100f);
             
             if (_instance._built && _instance._progressBar != null)
@@ -91,7 +92,8 @@ namespace Assets.Scripts.Infrastructure.Loading
         public static void CompleteAndHide()
         {
             if (_instance == null) return;
-            _instance.StartCoroutine(_instance.CompleteThenHideRoutine());
+            if (_instance._hideRoutine != null) _instance.StopCoroutine(_instance._hideRoutine);
+            _instance._hideRoutine = _instance.StartCoroutine(_instance.CompleteThenHideRoutine());
         }
 
         public static void HideNow()
@@ -188,6 +190,7 @@ namespace Assets.Scripts.Infrastructure.Loading
             _titleLabel.text = string.IsNullOrEmpty(_pendingTitle) ? Scripts.Localization.L10n.UI("overlay.loading") : _pendingTitle;
             if (_pendingProgress.HasValue)
                 _progressBar.value = _pendingProgress.Value;
+            _pendingProgress = null;
 
             if (_visible)
                 InternalShow(_pendingTitle);
@@ -196,6 +199,8 @@ namespace Assets.Scripts.Infrastructure.Loading
         void InternalShow(string title)
         {
             if (_rootElement == null) return;
+            // A new show ends an earlier CompleteAndHide, so it cannot hide this load.
+            if (_hideRoutine != null) StopCoroutine(_hideRoutine);
             _titleLabel.text = string.IsNullOrEmpty(title) ? Scripts.Localization.L10n.UI("overlay.loading") : title;
             if (_pendingProgress.HasValue)
                 _progressBar.value = _pendingProgress.Value;

@@ -47,6 +47,8 @@ namespace Assets.Scripts.UserInterface.Game
 
         private void OnEnable()
         {
+            // A duplicate's Awake only queued its destruction; it sets nothing up.
+            if (Instance != this) return;
             StartCoroutine(SetupUiWhenReady());
             PlayerInventory.SilverChanged += OnSilverChanged;
         }

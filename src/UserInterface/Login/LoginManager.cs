@@ -165,7 +165,7 @@ namespace Assets.Scripts.UserInterface.Login
 
         private void OnLoginClicked() {
             string email = (emailField != null ? (emailField.value ?? string.Empty) : string.Empty).Trim();
-            string password = (passwordField != null ? (passwordField.value ?? string.Empty) : string.Empty).Trim();
+            string password = passwordField != null ? (passwordField.value ?? string.Empty) : string.Empty;
 
             if (string.IsNullOrEmpty(email)) {
                 ShowLocalizedError("error_email_required");

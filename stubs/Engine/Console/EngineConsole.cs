@@ -4,6 +4,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using TMPro;
 using UnityEngine.InputSystem;
@@ -65,7 +66,7 @@ namespace UnityEngine
                     case "world":
                         return World();
                     case "fill":
-                        return Act<TextField>(Arg(1), f => UIInput.Fill(f, string.Join(" ", parts.Skip(2))));
+                        return Act<TextField>(Arg(1), f => UIInput.Fill(f, Regex.Match(line, @"^\s*fill\s+\S+ ?(.*)$").Groups[1].Value));
                     case "click":
                         return Act<VisualElement>(Arg(1), UIInput.Click);
                     case "toggle":
