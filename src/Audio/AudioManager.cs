@@ -1,3 +1,4 @@
+using Assets.Scripts.Core;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
@@ -150,11 +151,11 @@ namespace Assets.Scripts.Audio
             // MainMenu and Lobby share a track, falling back to defaultTrack. Game has no
             // fallback, so an unset gameplayTrack stops the music. Any other scene plays
             // defaultTrack.
-            if (sceneName == "MainMenu" || sceneName == "Lobby")
+            if (sceneName == SceneNames.MainMenu || sceneName == SceneNames.Lobby)
             {
                 PlayMusic(menuLobbyTrack != null ? menuLobbyTrack : defaultTrack);
             }
-            else if (sceneName == "Game")
+            else if (sceneName == SceneNames.Game)
             {
                 PlayMusic(gameplayTrack);
             }

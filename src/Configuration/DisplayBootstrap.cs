@@ -27,7 +27,7 @@ namespace Assets.Scripts.Configuration
                 Screen.SetResolution(rez.width, rez.height, FullScreenMode.MaximizedWindow);
                 // Writes the same key the Options menu reads, so the menu shows the mode applied
                 // here.
-                PlayerPrefs.SetInt("pref_display_mode_v1", (int)FullScreenMode.MaximizedWindow);
+                PlayerPrefs.SetInt(Windowing.PreferenceDisplayMode, (int)FullScreenMode.MaximizedWindow);
                 PlayerPrefs.SetInt(PrefFirstRun, 1);
                 // Saves immediately so a crash before a normal quit does not repeat the first-run
                 // setup.

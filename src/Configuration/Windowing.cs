@@ -23,7 +23,7 @@ namespace Assets.Scripts.Configuration
         // -------------------- API --------------------
 
         public static DisplayMode GetCurrentMode() =>
-            (DisplayMode)Mathf.Clamp(PlayerPrefs.GetInt(PreferenceDisplayMode, 2), 0, 2);
+            (DisplayMode)Mathf.Clamp(PlayerPrefs.GetInt(PreferenceDisplayMode, (int)DisplayMode.Windowed), 0, 2);
 
         /// <summary>
         /// The mode is written and flushed before the resolution change is requested.

@@ -292,7 +292,7 @@ namespace Assets.Scripts.UserInterface.Common
 
             // Index 1 is borderless, where ApplyResolutionByIndex only stores the preference and
             // does not resize.
-            var shouldEnableResolution = cachedDisplayModeDropdown.index != 1;
+            var shouldEnableResolution = cachedDisplayModeDropdown.index != (int)DisplayMode.BorderlessFullscreen;
             cachedResolutionDropdown.SetEnabled(shouldEnableResolution);
         }
     }

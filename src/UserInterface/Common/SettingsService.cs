@@ -27,7 +27,7 @@ namespace Assets.Scripts.UserInterface.Common
             index = Mathf.Clamp(index, 0, 2);
             var newMode = (DisplayMode)index;
             var currentMode = Windowing.GetCurrentMode();
-            PlayerPrefs.SetInt("pref_display_mode_v1", index);
+            PlayerPrefs.SetInt(Windowing.PreferenceDisplayMode, index);
             if (currentMode == newMode)
             {
                 return;
@@ -59,8 +59,8 @@ namespace Assets.Scripts.UserInterface.Common
 
         public static int CurrentResolutionIndex()
         {
-            var savedW = PlayerPrefs.GetInt("pref_resolution_w_v1", 0);
-            var savedH = PlayerPrefs.GetInt("pref_resolution_h_v1", 0);
+            var savedW = PlayerPrefs.GetInt(Windowing.PreferenceResolutionW, 0);
+            var savedH = PlayerPrefs.GetInt(Windowing.PreferenceResolutionH, 0);
 
             // With no saved size, falls back to the monitor's current resolution before matching.
             if (savedW <= 0 || savedH <= 0)
@@ -249,7 +249,7 @@ namespace Assets.Scripts.UserInterface.Common
         /// <summary>
         /// A missing key defaults to 0.15; stored values are clamped to the 0 to 1 range.
         /// </summary>
-        public static float CurrentVolume() => Mathf.Clamp01(PlayerPrefs.GetFloat(MusicVolumeKey, 0.15f));
+        public static float CurrentVolume() => Mathf.Clamp01(PlayerPrefs.GetFloat(MusicVolumeKey, AudioManager.DefaultVolume));
 
         public static void ApplyVolume(float value01, bool saveNow = true)
         {

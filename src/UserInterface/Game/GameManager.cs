@@ -1,3 +1,4 @@
+using Assets.Scripts.Core;
 using Assets.Scripts.GamePlay;
 using Assets.Scripts.GamePlay.Network;
 using Assets.Scripts.GamePlay.Stats;
@@ -253,7 +254,7 @@ namespace Assets.Scripts.UserInterface.Game
                 return;
             }
             // This leaves the game by loading the lobby in place of this scene.
-            SceneManager.LoadScene("Lobby");
+            SceneManager.LoadScene(SceneNames.Lobby);
         }
 
         private void OnApplicationQuit()

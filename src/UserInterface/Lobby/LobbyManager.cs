@@ -365,7 +365,7 @@ namespace Assets.Scripts.UserInterface.Lobby
 
         private IEnumerator LoadGameWithOverlay()
         {
-            AsyncOperation operation = SceneManager.LoadSceneAsync("Game", LoadSceneMode.Single);
+            AsyncOperation operation = SceneManager.LoadSceneAsync(SceneNames.Game, LoadSceneMode.Single);
             operation.allowSceneActivation = false;
 
             // Unity reports progress only up to 0.9 while activation is held back, so waiting for
@@ -407,7 +407,7 @@ namespace Assets.Scripts.UserInterface.Lobby
         {
             GlobalLoadingOverlay.Show(L10n.UI("overlay.loading"));
 
-            AsyncOperation operation = SceneManager.LoadSceneAsync("MainMenu", LoadSceneMode.Single);
+            AsyncOperation operation = SceneManager.LoadSceneAsync(SceneNames.MainMenu, LoadSceneMode.Single);
             operation.allowSceneActivation = false;
 
             while (operation.progress < 0.9f)

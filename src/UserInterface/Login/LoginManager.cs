@@ -4,6 +4,7 @@ using Assets.Scripts.Configuration;
 using Assets.Scripts.Core;
 using Assets.Scripts.Infrastructure.Loading;
 using Assets.Scripts.Localization;
+using Assets.Scripts.UserInterface.Common;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
@@ -134,7 +135,7 @@ namespace Assets.Scripts.UserInterface.Login
             yield return LocalizationSettings.InitializationOperation;
             // Defaults to English when no language has been saved. The restored choice is not
             // written back.
-            string savedLanguage = PlayerPrefs.GetString("Pref_Language", "en");
+            string savedLanguage = PlayerPrefs.GetString(SettingsService.PrefLanguage, "en");
             yield return SetLocaleInternal(savedLanguage, false);
         }
 
@@ -156,7 +157,7 @@ namespace Assets.Scripts.UserInterface.Login
 
             if (save) {
                 // The requested code is saved even when a fallback locale was selected instead.
-                PlayerPrefs.SetString("Pref_Language", localeCode);
+                PlayerPrefs.SetString(SettingsService.PrefLanguage, localeCode);
                 PlayerPrefs.Save();
             }
 
@@ -232,7 +233,7 @@ namespace Assets.Scripts.UserInterface.Login
         private IEnumerator FinishAndGoToLobby() {
             // Scene activation is held back so the overlay can finish its title and progress
             // before the lobby appears.
-            AsyncOperation operation = SceneManager.LoadSceneAsync("Lobby");
+            AsyncOperation operation = SceneManager.LoadSceneAsync(SceneNames.Lobby);
             operation.allowSceneActivation = false;
             GlobalLoadingOverlay.SetTitle(L10n.UI("overlay.loading"));
 
