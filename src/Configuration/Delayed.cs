@@ -14,8 +14,8 @@ namespace Assets.Scripts.Configuration
         {
             var go = new GameObject("_Delayed");
             DontDestroyOnLoad(go);
-            var dummy = go.AddComponent<Delayed>();
-            dummy.StartCoroutine(dummy.Coro(delaySeconds, action));
+            var timer = go.AddComponent<Delayed>();
+            timer.StartCoroutine(timer.Coro(delaySeconds, action));
         }
 
         private IEnumerator Coro(float t, Action a)

@@ -32,8 +32,6 @@ namespace Assets.Scripts.GamePlay
                 cameraComponent = Camera.main;
 
             if (pitch == 0f) pitch = 45f;
-            if (yaw == 0f) yaw = 0f;
-            if (roll == 0f) roll = 0f;
             if (distance <= 0f) distance = 32f;
             if (smoothSpeed <= 0f) smoothSpeed = 5f;
             if (zoomSpeed <= 0f) zoomSpeed = 10f;

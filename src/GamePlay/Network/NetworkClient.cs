@@ -558,8 +558,7 @@ namespace Assets.Scripts.GamePlay.Network
 
             // Mouse position in panel space: flip Y (panel uses Y down).
             Vector2 p = Mouse.current.position.ReadValue();
-            float sh = Screen.height;
-            var uiPos = new Vector2(p.x, sh - p.y);
+            var uiPos = new Vector2(p.x, Screen.height - p.y);
             VisualElement picked = panel.Pick(uiPos);
             if (picked == null)
             {

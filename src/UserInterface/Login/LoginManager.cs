@@ -148,9 +148,8 @@ namespace Assets.Scripts.UserInterface.Login
             yield return LocalizationSettings.InitializationOperation;
             // An unknown code falls back to English. If neither locale exists, the selection is
             // left unchanged.
-            var fallbackLocale = LocalizationSettings.AvailableLocales.Locales.Find(l => l.Identifier.Code == localeCode)
-                                 ?? LocalizationSettings.AvailableLocales.Locales.Find(l => l.Identifier.Code == "en");
-            var locale = fallbackLocale;
+            var locale = LocalizationSettings.AvailableLocales.Locales.Find(l => l.Identifier.Code == localeCode)
+                         ?? LocalizationSettings.AvailableLocales.Locales.Find(l => l.Identifier.Code == "en");
             if (locale != null) {
                 LocalizationSettings.SelectedLocale = locale;
             }
